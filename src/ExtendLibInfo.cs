@@ -273,8 +273,8 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                 m_FileFullName = strLibFileFullName;
                 m_FileName = libfile.Name;
                 m_LibName = asmName.Name.ToString();
-                m_MajorVer = (short)asmName.Version.MajorRevision;
-                m_MinorVer = (short)asmName.Version.MinorRevision;
+                m_MajorVer = (short)asmName.Version.Major;
+                m_MinorVer = (short)asmName.Version.Minor;
                 m_BuildNumber = (int)asmName.Version.Build;
                 m_LibGuid = asm.ManifestModule.ModuleVersionId.ToString();
                 m_lngLibLCID = asmName.CultureInfo.LCID.ToString();
@@ -504,10 +504,11 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
         /// </summary>
         public byte[] GetExtendLibFileBlod()
         {
-            // Both paths return null; the file bytes are available through GetLibByte.
+            // A library loaded from the database has no local file and gives its stored content.
             if (m_LibName == null || m_FileName == null) 
                 return null;
-            else return null; 
+            else if (string.IsNullOrEmpty(m_FileFullName)) return m_ContentByte;
+            else return CommonFunUtil.FileToBlod(m_FileFullName); 
         }
         /// <summary>
         /// 为扩展组件类的数据库语句添加参数
@@ -648,8 +649,9 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                         Cmd.Parameters.AddWithValue("@FileName", m_FileName ?? "");
                         Cmd.Parameters.AddWithValue("@Uploader", AppInit.m_LoginID ?? "");
                         Cmd.Parameters.AddWithValue("@LibID", m_LibID);
-                        // Content is taken from the copy just read from the database.
-                        Cmd.Parameters.Add("@Content", SqlDbType.Image).Value = curLibInfo.m_ContentByte;
+                        // Content is the new file; only a library loaded from the database, which
+                        // has no local file, keeps the stored copy's bytes.
+                        Cmd.Parameters.Add("@Content", SqlDbType.Image).Value = string.IsNullOrEmpty(m_FileFullName) ? curLibInfo.m_ContentByte : CommonFunUtil.FileToBlod(m_FileFullName);
                         Cmd.Parameters.Add("@LoadToolBar", SqlDbType.Bit).Value = m_IsLoadToolbar;
                         Cmd.Parameters.Add("@LoadMenuStrip", SqlDbType.Bit).Value = m_IsLoadMenuStrip;
                         Cmd.Parameters.Add("@DefaultVisible", SqlDbType.Bit).Value = m_IsDefaultVisible;
@@ -709,7 +711,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                                 drClass.Close();
                                 newClassInfo.ClassID = strNewClassID;
                                 Cmd.Parameters.Clear();
-                                Cmd.Parameters.Add("@CmdPicture", SqlDbType.Image).Value = newClassInfo.GetPicByte;
+                                Cmd.Parameters.Add("@CmdPicture", SqlDbType.Image).Value = (object)newClassInfo.GetPicByte ?? DBNull.Value;
                                 AddClassParameters(Cmd, m_LibID, newClassInfo);
                                 // Commands added during an update always get ShowToolbar set to 1,
                                 // whatever their own setting.
