@@ -168,12 +168,12 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
             da.SelectCommand.Parameters.AddWithValue("@SubSystemID", CurSubSystemID);
             da.Fill(dtLibs);
             m_CurLibInfo = null;
+            ShowLibInfo();
             lstExtendLib.DataSource = null;
             lstExtendLib.DisplayMember = "LibCaption";
             lstExtendLib.ValueMember = "LibID";
             lstExtendLib.DataSource = dtLibs;
             lstExtendLib.SelectedIndex = -1;
-            ShowLibInfo();
         }
 
         /// <summary>
@@ -211,9 +211,12 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
 
         private void lstExtendLib_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (lstExtendLib.SelectedIndex < 0 || lstExtendLib.SelectedValue == null) return;
-            m_CurLibInfo = new ExtendLibInfo(lstExtendLib.SelectedValue.ToString(), true, CurSubSystemID);
-            if (string.IsNullOrEmpty(m_CurLibInfo.FileName)) m_CurLibInfo = null;
+            m_CurLibInfo = null;
+            if (lstExtendLib.SelectedIndex >= 0 && lstExtendLib.SelectedValue != null)
+            {
+                m_CurLibInfo = new ExtendLibInfo(lstExtendLib.SelectedValue.ToString(), true, CurSubSystemID);
+                if (string.IsNullOrEmpty(m_CurLibInfo.FileName)) m_CurLibInfo = null;
+            }
             ShowLibInfo();
         }
 

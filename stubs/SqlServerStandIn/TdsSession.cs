@@ -296,7 +296,7 @@ namespace SqlServerStandIn
         {
             string type = (declared ?? "").ToLowerInvariant();
             if (type.Contains("bit")) return ColumnType.Bit;
-            if (type.Contains("smallint") || type.Contains("tinyint")) return ColumnType.SmallInt;
+            if (type.Contains("smallint")) return ColumnType.SmallInt;
             if (type.Contains("bigint")) return ColumnType.BigInt;
             if (type.Contains("int")) return ColumnType.Int;
             if (type.Contains("date")) return ColumnType.DateTime;

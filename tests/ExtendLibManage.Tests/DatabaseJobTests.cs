@@ -62,6 +62,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
             Assert.Equal(new[] { "5001" }, Column(StandInFixture.Query("SELECT CmdID FROM UserGroupPower"), "CmdID"));
             DataRow row = StandInFixture.Query("SELECT * FROM ExtendToolsInfo").Rows.Cast<DataRow>().Single();
             Assert.Equal((short)2, row["MajorVer"]);
+            Assert.Equal(lib.CreateTime.ToString(), new ExtendLibInfo("50", true, 1).CreateTime.ToString());
             Assert.Equal(File.ReadAllBytes(StandInFixture.PluginPath(true)), (byte[])row["Content"]);
             DataRow log = StandInFixture.Query("SELECT * FROM ExtendToolsUpdateLog WHERE UpdateReason=2").Rows.Cast<DataRow>().Single();
             Assert.Equal(m_FirstBuild, (byte[])log["FileContent"]);

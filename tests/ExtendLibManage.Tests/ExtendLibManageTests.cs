@@ -17,6 +17,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         {
             Assert.True(new ExtendLibInfo(StandInFixture.PluginPath(false), 1).UpdateLibInfoToDB());
             string[] subsystems = null, libraries = null;
+            int commands = 0;
             bool shown = false;
 
             StandInFixture.CloseModal(() => shown = new ExtendLibManage().DoExtendLibManage("1001"), form =>
@@ -24,11 +25,14 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
                 subsystems = ((ComboBox)form.Controls.Find("cboSubSystem", true)[0]).Items.Cast<string>().ToArray();
                 ListBox list = (ListBox)form.Controls.Find("lstExtendLib", true)[0];
                 libraries = list.Items.Cast<object>().Select(list.GetItemText).ToArray();
+                list.SelectedIndex = 0;
+                commands = ((ListView)form.Controls.Find("lvTools", true)[0]).Items.Count;
             });
 
             Assert.True(shown);
             Assert.Equal(new[] { "主系统", "查询子系统" }, subsystems);
             Assert.Equal(new[] { "示例工具条" }, libraries);
+            Assert.Equal(3, commands);
         }
 
         [Fact]

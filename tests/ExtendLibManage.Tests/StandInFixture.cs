@@ -24,7 +24,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         {
             string dataSource = new SqlConnectionStringBuilder(MSRPBaseConfig.Instance.MSRPSdeDBConnString).DataSource;
             string server = Path.Combine(RepoRoot, "stubs", "SqlServerStandIn", "bin", Metadata("Configuration"), "net10.0", "SqlServerStandIn.dll");
-            string db = Path.Combine(Path.GetTempPath(), "ExtendLibManage.Tests." + Process.GetCurrentProcess().Id + ".db");
+            string db = Path.Combine(Path.GetTempPath(), "ExtendLibManage.Tests.db");
             ProcessStartInfo start = new ProcessStartInfo("dotnet", string.Join(" ", new[] {
                 "\"" + server + "\"", "--port", dataSource.Split(',')[1], "--db", "\"" + db + "\"",
                 "\"" + Path.Combine(RepoRoot, "sql", "MSRPExtendLib.sql") + "\"", "\"" + Path.Combine(RepoRoot, "examples", "SampleData.sql") + "\"" }));
