@@ -650,8 +650,8 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                         Cmd.Parameters.AddWithValue("@Uploader", AppInit.m_LoginID ?? "");
                         Cmd.Parameters.AddWithValue("@LibID", m_LibID);
                         // Content is the new file; only a library loaded from the database, which
-                        // has no local file, keeps the stored copy's bytes.
-                        Cmd.Parameters.Add("@Content", SqlDbType.Image).Value = string.IsNullOrEmpty(m_FileFullName) ? curLibInfo.m_ContentByte : CommonFunUtil.FileToBlod(m_FileFullName);
+                        // has no local file, keeps its stored bytes.
+                        Cmd.Parameters.Add("@Content", SqlDbType.Image).Value = GetExtendLibFileBlod();
                         Cmd.Parameters.Add("@LoadToolBar", SqlDbType.Bit).Value = m_IsLoadToolbar;
                         Cmd.Parameters.Add("@LoadMenuStrip", SqlDbType.Bit).Value = m_IsLoadMenuStrip;
                         Cmd.Parameters.Add("@DefaultVisible", SqlDbType.Bit).Value = m_IsDefaultVisible;
