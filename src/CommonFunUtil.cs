@@ -18,11 +18,13 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                 {
                     File.Delete(FileName);
                 }
-                FileStream output = File.Create(FileName);
-                BinaryWriter writer = new BinaryWriter(output);
-                writer.Write(FileContents);
-                writer.Close();
-                output.Close();
+                using (FileStream output = File.Create(FileName))
+                {
+                    BinaryWriter writer = new BinaryWriter(output);
+                    writer.Write(FileContents);
+                    writer.Close();
+                    output.Close();
+                }
                 return true;
             }
             catch

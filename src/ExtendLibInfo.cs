@@ -182,8 +182,9 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
             try
             {
                 string strSql;
-                // A library is identified by name, caption and subsystem together. Any database
-                // error is reported as "not found".
+                // A library is identified by name, caption and subsystem together. A database
+                // error gives null, not "not found", so an upload fails instead of inserting a
+                // second copy.
                 strSql = "SELECT LibID FROM " + AppInit.m_strExtendLibInfoTable + " WHERE LibName=@LibName AND LibCaption=@LibCaption AND SubSystemID=@SubSystemID";
                 using (SqlConnection Conn = new SqlConnection(AppInit.m_strSQLConnInfo))
                 {
@@ -205,7 +206,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
             }
             catch
             {
-                return "";
+                return null;
             }
         }
         /// <summary>
@@ -342,7 +343,8 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                     }
                 }
                 // An empty ID means no row with this name, caption and subsystem exists.
-                // UpdateLibInfoToDB then inserts instead of updating.
+                // UpdateLibInfoToDB then inserts instead of updating; after a database error the
+                // ID is null and UpdateLibInfoToDB returns false.
                 m_LibID = CheckCurLibIsDBExists();
                 if (m_LibID != "")
                 {
@@ -641,12 +643,14 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
 
                         string strOldFileName = curLibInfo.FileName;
 
-                        strExecSQL = "UPDATE " + AppInit.m_strExtendLibInfoTable + " SET LibGuid=@LibGuid,LCID=@LCID,LibCaption=@LibCaption,FileName=@FileName,MajorVer=" + m_MajorVer + ",MinorVer=" + m_MinorVer + ",BuildTime='" + m_CreateTime.ToString() + "',ModifyTime='" + m_ModifyTime.ToString() + "',UploadTime=GETDATE(),Uploader=@Uploader,Content=@Content,LoadToolBar=@LoadToolBar,LoadMenuStrip=@LoadMenuStrip,DefaultVisible=@DefaultVisible,ToolStripLocation=@ToolStripLocation " + " WHERE LibID=@LibID";
+                        strExecSQL = "UPDATE " + AppInit.m_strExtendLibInfoTable + " SET LibGuid=@LibGuid,LCID=@LCID,LibCaption=@LibCaption,FileName=@FileName,MajorVer=" + m_MajorVer + ",MinorVer=" + m_MinorVer + ",BuildTime=@BuildTime,ModifyTime=@ModifyTime,UploadTime=GETDATE(),Uploader=@Uploader,Content=@Content,LoadToolBar=@LoadToolBar,LoadMenuStrip=@LoadMenuStrip,DefaultVisible=@DefaultVisible,ToolStripLocation=@ToolStripLocation " + " WHERE LibID=@LibID";
                         Cmd.Parameters.Clear();
                         Cmd.Parameters.AddWithValue("@LibGuid", m_LibGuid ?? "");
                         Cmd.Parameters.Add("@LCID", SqlDbType.BigInt).Value = m_lngLibLCID;
                         Cmd.Parameters.AddWithValue("@LibCaption", m_LibCaption ?? "");
                         Cmd.Parameters.AddWithValue("@FileName", m_FileName ?? "");
+                        Cmd.Parameters.Add("@BuildTime", SqlDbType.DateTime).Value = m_CreateTime;
+                        Cmd.Parameters.Add("@ModifyTime", SqlDbType.DateTime).Value = m_ModifyTime;
                         Cmd.Parameters.AddWithValue("@Uploader", AppInit.m_LoginID ?? "");
                         Cmd.Parameters.AddWithValue("@LibID", m_LibID);
                         // Content is the new file; only a library loaded from the database, which
@@ -694,7 +698,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                                 // the highest suffix plus one, zero-padded: LibID "50" with
                                 // highest "5007" gives "5008". @TempID is VARCHAR(2), so suffixes
                                 // go up to 99.
-                                strExecSQL = "DECLARE @TempID VARCHAR(2) DECLARE @LibID VARCHAR(2) SET @LibID=@CurLibID IF(SELECT COUNT(ClassID) FROM " + AppInit.m_strExtendLibToolBarInfoTable + " WHERE LibID=@LibID)=0    SELECT NewClassID=@LibID+'01' ELSE BEGIN    SELECT  @TempID=CAST(MAX(CAST(RIGHT(ClassID,2) AS INT)+1) AS VARCHAR(2))        FROM " + AppInit.m_strExtendLibToolBarInfoTable + "       WHERE LibID=@LibID    IF(LEN(@TempID)=1)        SELECT NewClassID=@LibID + '0' + @TempID    ELSE        SELECT NewClassID=@LibID + @TempID END";
+                                strExecSQL = "DECLARE @TempID VARCHAR(2) DECLARE @LibID VARCHAR(20) SET @LibID=@CurLibID IF(SELECT COUNT(ClassID) FROM " + AppInit.m_strExtendLibToolBarInfoTable + " WHERE LibID=@LibID)=0    SELECT NewClassID=@LibID+'01' ELSE BEGIN    SELECT  @TempID=CAST(MAX(CAST(RIGHT(ClassID,2) AS INT)+1) AS VARCHAR(2))        FROM " + AppInit.m_strExtendLibToolBarInfoTable + "       WHERE LibID=@LibID    IF(LEN(@TempID)=1)        SELECT NewClassID=@LibID + '0' + @TempID    ELSE        SELECT NewClassID=@LibID + @TempID END";
 
                                 Cmd.Parameters.Clear();
                                 Cmd.Parameters.AddWithValue("@CurLibID", m_LibID);

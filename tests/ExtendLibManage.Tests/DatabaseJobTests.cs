@@ -69,6 +69,16 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
+        public void J5_NewCommandsOfAThreeDigitLibraryIdTakeThatId()
+        {
+            StandInFixture.Query("INSERT INTO ExtendToolsInfo (LibID, LibName, SubSystemID) VALUES ('99', 'OtherLib', 1)");
+            Assert.Equal("100", Upload(false).LibID);
+            Assert.True(new ExtendLibInfo(StandInFixture.PluginPath(true), 1).UpdateLibInfoToDB());
+
+            Assert.Equal(new[] { "10001", "10002", "10003" }, Column(StandInFixture.Query("SELECT ClassID FROM ExtendToolBarInfo ORDER BY ClassID"), "ClassID"));
+        }
+
+        [Fact]
         public void J6_J7_LoadsStoredLibraryAndSavesItsFile()
         {
             Upload(false);
