@@ -88,15 +88,15 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
             {
                 for (int i = 0; i < pCol.Count; i++)
                 {
-                    object obj2 = pCol[i];
+                    object item = pCol[i];
                     if (IsLib)
                     {
-                        if (((ExtendLibInfo)obj2).LibName == strKey)
+                        if (((ExtendLibInfo)item).LibName == strKey)
                         {
                             return i;
                         }
                     }
-                    else if (((ExtendToolInfo)obj2).ClassName == strKey)
+                    else if (((ExtendToolInfo)item).ClassName == strKey)
                     {
                         return i;
                     }

@@ -273,10 +273,10 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                 m_LibID = "";
                 m_FileFullName = strLibFileFullName;
                 m_FileName = libfile.Name;
-                m_LibName = asmName.Name.ToString();
+                m_LibName = asmName.Name;
                 m_MajorVer = (short)asmName.Version.Major;
                 m_MinorVer = (short)asmName.Version.Minor;
-                m_BuildNumber = (int)asmName.Version.Build;
+                m_BuildNumber = asmName.Version.Build;
                 m_LibGuid = asm.ManifestModule.ModuleVersionId.ToString();
                 m_lngLibLCID = asmName.CultureInfo.LCID.ToString();
                 m_CreateTime = libfile.CreationTime;
@@ -298,7 +298,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
 
                         foreach (Type trueInType in inType)
                         {
-                            if (trueInType.Name.ToUpper().ToUpper() == "IToolBarDef".ToUpper())
+                            if (trueInType.Name.ToUpper() == "IToolBarDef".ToUpper())
                             {
                                 object obj = System.Activator.CreateInstance(tp);
                                 if (obj is IToolBarDef)
@@ -316,7 +316,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                 // and the library is not a toolbar set.
                 if (strLibName == "")
                 {
-                    strLibName = asmName.Name.ToString();
+                    strLibName = asmName.Name;
                     m_LibCaption = strLibName;
                     m_IsToolBar = false;
                 }
@@ -332,12 +332,12 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                     Type[] inType = tp.GetInterfaces();
                     foreach (Type trueInType in inType)
                     {
-                        if (trueInType.Name.ToUpper().ToUpper() == "ICommand".ToUpper())
+                        if (trueInType.Name.ToUpper() == "ICommand".ToUpper())
                         {
-                            ExtendToolInfo tooInfo = new ExtendToolInfo();
-                            if (tooInfo.CreateByCoClass(tp))
+                            ExtendToolInfo toolInfo = new ExtendToolInfo();
+                            if (toolInfo.CreateByCoClass(tp))
                             {
-                                m_ClassInfos.Add(tooInfo);
+                                m_ClassInfos.Add(toolInfo);
                             }
                         }
                     }
@@ -817,7 +817,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                 {
                     // Disposing the connection also ends the transaction if Commit was not
                     // reached.
-                    using (SqlConnection Conn2 = Conn)
+                    using (Conn)
                     {
                         Conn.Open();
 

@@ -131,9 +131,6 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
 		{
 			try
 			{
-				// The assembly name is read but not used below; only the full type name is stored
-				// from this step.
-				string AssemblyName=pType.Assembly.GetName().Name.ToString();
 				m_strClassFullName=pType.FullName;
 				// Creating an instance runs the type's constructor, so a type without a public
 				// parameterless constructor throws here and the method returns false.
