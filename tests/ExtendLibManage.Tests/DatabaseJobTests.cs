@@ -29,7 +29,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
-        public void J4_UploadStoresLibraryCommandsAndLog()
+        public void UploadStoresLibraryCommandsAndLog()
         {
             ExtendLibInfo lib = Upload(false);
 
@@ -46,7 +46,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
-        public void J5_ReplaceKeepsCommandIdsAndDropsRemovedOnes()
+        public void ReplaceKeepsCommandIdsAndDropsRemovedOnes()
         {
             Upload(false);
             StandInFixture.Query("INSERT INTO UserGroupPower (GroupID, CmdID) VALUES (1, '5001'); INSERT INTO UserGroupPower (GroupID, CmdID) VALUES (1, '5003')");
@@ -69,7 +69,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
-        public void J5_NewCommandsOfAThreeDigitLibraryIdTakeThatId()
+        public void NewCommandsOfAThreeDigitLibraryIdTakeThatId()
         {
             StandInFixture.Query("INSERT INTO ExtendToolsInfo (LibID, LibName, SubSystemID) VALUES ('99', 'OtherLib', 1)");
             Assert.Equal("100", Upload(false).LibID);
@@ -79,7 +79,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
-        public void J6_J7_LoadsStoredLibraryAndSavesItsFile()
+        public void LoadsStoredLibraryAndSavesItsFile()
         {
             Upload(false);
 
@@ -107,7 +107,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
-        public void J8_DeleteRemovesRowsAndLogsTheBytes()
+        public void DeleteRemovesRowsAndLogsTheBytes()
         {
             Upload(false);
             StandInFixture.Query("INSERT INTO UserGroupPower (GroupID, CmdID) VALUES (1, '5002')");

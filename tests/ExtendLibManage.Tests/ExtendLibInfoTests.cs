@@ -20,7 +20,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
-        public void J3_ReadsPluginAndCommandsFromItsFile()
+        public void ReadsPluginAndCommandsFromItsFile()
         {
             string path = StandInFixture.PluginPath(false);
             ExtendLibInfo lib = new ExtendLibInfo(path, 1);

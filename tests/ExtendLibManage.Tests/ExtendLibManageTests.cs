@@ -13,7 +13,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
-        public void J1_DialogListsSubsystemsAndStoredLibraries()
+        public void DialogListsSubsystemsAndStoredLibraries()
         {
             Assert.True(new ExtendLibInfo(StandInFixture.PluginPath(false), 1).UpdateLibInfoToDB());
             string[] subsystems = null, libraries = null;
@@ -36,7 +36,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
-        public void J2_ExplicitTablesAreUsedByLaterCalls()
+        public void ExplicitTablesAreUsedByLaterCalls()
         {
             StandInFixture.Query("CREATE TABLE SubSystemInfoB (SubSystemID smallint, SubSystemName varchar(50), SubSystemCaption nvarchar(50)); INSERT INTO SubSystemInfoB VALUES (7, 'B', N'备用系统')");
             try
@@ -53,7 +53,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
-        public void J9_SubsystemsAndTheirIdsByCaption()
+        public void SubsystemsAndTheirIdsByCaption()
         {
             SubSystemInfo[] all = SubSystemInfo.GetAllSubSystemInfo().Cast<SubSystemInfo>().ToArray();
             Assert.Equal(new short[] { 1, 2 }, all.Select(s => s.GetSubSystemID));
@@ -63,7 +63,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage.Tests
         }
 
         [Fact]
-        public void J10_ArcGisLicenceIsRefused()
+        public void ArcGisLicenceIsRefused()
         {
             Assert.False(AppInit.InitializeArcObjects());
         }
