@@ -456,7 +456,7 @@ namespace IXVOTEC.MSRP.MSRPExtendLibManage
                     //扩展组件自动加载属性
                     m_IsDefaultVisible = drLib.IsNull("DefaultVisible") ? true : Convert.ToBoolean(drLib["DefaultVisible"]);
                     //动态添加工具条的位置信息 默认为TopPanel
-                    m_ToolStripLocation = drLib.IsNull("ToolStripLocation") ? 0 : (EnumToolStripLocation)Convert.ToInt32(drLib["ToolStripLocation"]);
+                    m_ToolStripLocation = drLib.IsNull("ToolStripLocation") ? EnumToolStripLocation.TopPanel : (EnumToolStripLocation)Convert.ToInt32(drLib["ToolStripLocation"]);
                     
 
 
